@@ -877,13 +877,13 @@ namespace ELview
     private void setCaption()
     {
       string full=Path.GetFullPath(Filename);
-      int n=full.LastIndexOf("\\");
+      int n=full.LastIndexOf(Path.DirectorySeparatorChar);
       if(n<0){
         this.Text=Application.ProductName;
         return;
       }
       string str=full.Substring(0,n);
-      n=str.LastIndexOf("\\");
+      n=str.LastIndexOf(Path.DirectorySeparatorChar);
       this.Text=Application.ProductName+" "+full.Substring(n+1);
     }
 
@@ -997,7 +997,7 @@ namespace ELview
     /// <summary>
     /// Shared handler for the "save all pages" format items; the menu item that was clicked picks
     /// the format. Files go into an image folder under the current directory, named 001, 002 and so
-    /// on. iPage is left at the last page afterwards.
+    /// on. The page on screen is swapped in for each file and restored afterwards.
     /// </summary>
     private void SaveFile(object sender, System.EventArgs e)
     {
@@ -1028,14 +1028,15 @@ namespace ELview
       else message="Save images to file 001"+ext+"... in 'image' folder.";
       if(MessageBox.Show(message,Application.ProductName,
         MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK){
+        int k=iPage;
         try{
-          dir=Directory.GetCurrentDirectory()+"\\image";
+          dir=Path.Combine(Directory.GetCurrentDirectory(),"image");
           if(!Directory.Exists(dir)) Directory.CreateDirectory(dir);
           allpage=false;
           for(int i=0;i<nPage;i++){
             // Three-digit numbering keeps the files in order when sorted by name, for up to 999
             // pages.
-            name=dir+"\\"+(i+1).ToString("000")+ext;
+            name=Path.Combine(dir,(i+1).ToString("000")+ext);
             Bitmap bmp=new Bitmap(ClientSize.Width,ClientSize.Height);
             Graphics graph=System.Drawing.Graphics.FromImage(bmp);
             graph.Clear(this.BackColor);
@@ -1047,6 +1048,7 @@ namespace ELview
         catch(Exception er){
           MessageBox.Show(er.Message);
         }
+        iPage=k;
       }
     }
 
@@ -1083,9 +1085,9 @@ namespace ELview
 
     private void menuSlow_Click(object sender, System.EventArgs e)
     {
-      // Undoes one fast step. 70 ms becomes 100 ms, though integer truncation can make the value
-      // drift a little.
-      Timer.Interval=(int)(Timer.Interval/0.7);
+      // Undoes one fast step. 70 ms becomes 100 ms; rounding up makes the interval always grow,
+      // even from 1 ms, though it can make the value drift a little.
+      Timer.Interval=(int)Math.Ceiling(Timer.Interval/0.7);
     }
 
   }
