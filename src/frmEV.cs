@@ -540,6 +540,7 @@ namespace ELview
       Point[] inpos;
       GraphicsPath gpath=new GraphicsPath();
       try{
+        g.TranslateTransform(rect.X,rect.Y);
         int winW=rect.Width;
         int winH=rect.Height;
         float ioW=wPage[iPage];
@@ -559,10 +560,13 @@ namespace ELview
         for(int i=start;i<end;i++){
           int ids=idsData[i];
           for(int j=0;j<8;j++)pos[j]=posData[i,j];
-          // A -2 record sets the current colour for the records after it. Shapes drawn before any
-          // -2 record have no pen or brush to use.
+          // A -2 record sets the current colour for the records after it and frees the pen and
+          // brush of the colour before it. Shapes drawn before any -2 record have no pen or brush
+          // to use.
           if(ids==-2){
             color=Color.FromArgb(rgbData[i,0],rgbData[i,1],rgbData[i,2]);
+            if(pen!=null)pen.Dispose();
+            if(brush!=null)brush.Dispose();
             pen=new System.Drawing.Pen(color);
             brush=new System.Drawing.SolidBrush(color);
           }
@@ -613,6 +617,7 @@ namespace ELview
             // while the file gives the baseline.
             int fontSize1=(int)(0.9*asp*pos[2]);
             if(fontSize1!=fontSize){
+              if(font!=null)font.Dispose();
               font=new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace,(float)fontSize1);
             }
             fontSize=fontSize1;
@@ -635,6 +640,7 @@ namespace ELview
         if(pen!=null)pen.Dispose();
         if(brush!=null)brush.Dispose();
         if(font!=null)font.Dispose();
+        gpath.Dispose();
       }
     }
 
@@ -670,7 +676,7 @@ namespace ELview
         string line="";
         string[] sp;
         // This local hides the field of the same name; the field is only set after the whole file
-        // has been parsed.
+        // has been parsed, or to 0 when parsing fails.
         int nPage=0;
         bool flag=false;
         char[] c={' '};
@@ -735,6 +741,9 @@ namespace ELview
         pageHead[nPage]=k;
       }
       catch(Exception er){
+        // The arrays already hold the new file, so the old pages are dropped and none are shown.
+        this.nPage=0;
+        pageHead[0]=pageHead[1]=0;
         MessageBox.Show(er.Message);
         return;
       }
@@ -915,6 +924,7 @@ namespace ELview
       graph=System.Drawing.Graphics.FromImage(bmp);
       graph.Clear(this.BackColor);
       draw(graph,this.ClientRectangle);
+      graph.Dispose();
       dataObj=new DataObject();
       dataObj.SetData(bmp);
       Clipboard.SetDataObject(dataObj,true);
@@ -922,11 +932,13 @@ namespace ELview
 
     /// <summary>
     /// Prints the pages chosen in the dialog, one print job per page. The current page is swapped
-    /// in for each job and restored afterwards. The range defaults to the page on screen.
+    /// in for each job and restored afterwards. The range defaults to the page on screen; "All" in
+    /// the dialog prints every page.
     /// </summary>
     private void menuPrint_Click(object sender, System.EventArgs e)
     {
       allpage=false;
+      printDocument.PrinterSettings.PrintRange=PrintRange.SomePages;
       printDocument.PrinterSettings.FromPage=iPage+1;
       printDocument.PrinterSettings.ToPage=iPage+1;
       if(printDialog.ShowDialog()==DialogResult.OK){
@@ -942,6 +954,10 @@ namespace ELview
             printDocument.PrinterSettings.Duplex=System.Drawing.Printing.Duplex.Default;
           int from=printDocument.PrinterSettings.FromPage-1;
           int to=printDocument.PrinterSettings.ToPage-1;
+          if(printDocument.PrinterSettings.PrintRange==PrintRange.AllPages){
+            from=0;
+            to=nPage-1;
+          }
           // The dialog can return a range outside the file's pages, so it is clamped to
           // 0..nPage-1.
           if(from < 0) from=0;
@@ -987,6 +1003,8 @@ namespace ELview
           graph.Clear(this.BackColor);
           this.draw(graph,ClientRectangle);
           bmp.Save(name,format);
+          graph.Dispose();
+          bmp.Dispose();
         }
         catch(Exception er){
           MessageBox.Show(er.Message);
@@ -1043,6 +1061,8 @@ namespace ELview
             iPage=i;
             this.draw(graph,ClientRectangle);
             bmp.Save(name,format);
+            graph.Dispose();
+            bmp.Dispose();
           }
         }
         catch(Exception er){
@@ -1058,7 +1078,7 @@ namespace ELview
     private void Timer_Tick(object sender, System.EventArgs e)
     {
       iPage++;
-      if(iPage==nPage)iPage=0;
+      if(iPage>=nPage)iPage=0;
       showPageNo();
       allpage=false;
       picEV.Invalidate();

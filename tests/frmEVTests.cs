@@ -261,6 +261,15 @@ namespace ELview.Tests
       Click("menuReload");
       Assert.Equal("1/2",PageNo);
       Assert.Equal("-G-",Columns());
+      // A malformed number: the error is shown and no page is left to draw. The picture is hidden
+      // until the page count is checked, as a stale count makes every paint show an error.
+      File.WriteAllText(file,"-1 10 10\n-2 x 0 0\n");
+      PictureBox pic=(PictureBox)Field(form,"picEV");
+      pic.Visible=false;
+      ClickAnswered("menuReload",DialogResult.OK);
+      Assert.Equal("0/0",PageNo);
+      pic.Visible=true;
+      Assert.Equal("---",Columns());
     }
 
     [Fact]
@@ -342,6 +351,14 @@ namespace ELview.Tests
       Assert.Equal(2,from);
       Assert.Equal("23",printed);
       Assert.Equal("-G-",Columns());
+      printed="";
+      Answer(delegate{
+        object dialog=Field(form,"printDialog");
+        ((RadioButton)Field(dialog,"radio_all")).Checked=true;
+        ((Button)Field(dialog,"accept_button")).PerformClick();
+      });
+      Click("menuPrint");
+      Assert.Equal("123",printed);
     }
 
     [Fact]
