@@ -543,12 +543,12 @@ namespace ELview
         g.TranslateTransform(rect.X,rect.Y);
         int winW=rect.Width;
         int winH=rect.Height;
-        float ioW=wPage[iPage];
-        float ioH=hPage[iPage];
+        float pageW=wPage[iPage];
+        float pageH=hPage[iPage];
         // The scale is the smaller of the two fits, so the whole page stays visible with its
         // proportions kept. For a 600x400 window and a 300x100 page, x fits at 2 and y at 4, so 2
         // is used. In the overlay view, the first page's size sets the scale.
-        float asp=winW/ioW<winH/ioH?winW/ioW:winH/ioH;
+        float scale=winW/pageW<winH/pageH?winW/pageW:winH/pageH;
         if(!allpage){
           start=pageHead[iPage];
           end=pageHead[iPage+1];
@@ -571,13 +571,13 @@ namespace ELview
             brush=new System.Drawing.SolidBrush(color);
           }
           else if(ids==2){
-            g.DrawLine(pen,asp*pos[0],winH-asp*pos[1],asp*pos[2],winH-asp*pos[3]);
+            g.DrawLine(pen,scale*pos[0],winH-scale*pos[1],scale*pos[2],winH-scale*pos[3]);
           }
           else if(ids==3 || ids==4){
             inpos=new Point[ids];
             for(int j=0;j<ids;j++){
-              inpos[j].X=(int)(asp*pos[j*2]);
-              inpos[j].Y=(int)(winH-asp*pos[j*2+1]);
+              inpos[j].X=(int)(scale*pos[j*2]);
+              inpos[j].Y=(int)(winH-scale*pos[j*2+1]);
             }
             g.FillPolygon(brush,inpos);
           }
@@ -587,8 +587,8 @@ namespace ELview
             int n=ids-10;
             inpos=new Point[n];
             for(int j=0;j<n;j++){
-              inpos[j].X=(int)(asp*pos[j*2]);
-              inpos[j].Y=(int)(winH-asp*pos[j*2+1]);
+              inpos[j].X=(int)(scale*pos[j*2]);
+              inpos[j].Y=(int)(winH-scale*pos[j*2+1]);
             }
             gpath.Reset();
             gpath.AddLines(inpos);
@@ -615,21 +615,21 @@ namespace ELview
             // The font is rebuilt only when the scaled size changes. The text is moved up by 1.2
             // times the size because DrawString places the top of the text at the given point,
             // while the file gives the baseline.
-            int fontSize1=(int)(0.9*asp*pos[2]);
+            int fontSize1=(int)(0.9*scale*pos[2]);
             if(fontSize1!=fontSize){
               if(font!=null)font.Dispose();
               font=new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace,(float)fontSize1);
             }
             fontSize=fontSize1;
-            g.DrawString(strData[i],font,brush,asp*pos[0],winH-asp*pos[1]-1.2f*fontSize);
+            g.DrawString(strData[i],font,brush,scale*pos[0],winH-scale*pos[1]-1.2f*fontSize);
           }
           else if(ids==21){
             // For ellipses, pos[0],pos[1] is the upper-left corner and pos[2],pos[3] is the
             // lower-right corner, both in file units. The height is therefore pos[1]-pos[3].
-            g.DrawEllipse(pen,asp*pos[0],winH-asp*pos[1],asp*(pos[2]-pos[0]),asp*(pos[1]-pos[3]));
+            g.DrawEllipse(pen,scale*pos[0],winH-scale*pos[1],scale*(pos[2]-pos[0]),scale*(pos[1]-pos[3]));
           }
           else if(ids==22){
-            g.FillEllipse(brush,asp*pos[0],winH-asp*pos[1],asp*(pos[2]-pos[0]),asp*(pos[1]-pos[3]));
+            g.FillEllipse(brush,scale*pos[0],winH-scale*pos[1],scale*(pos[2]-pos[0]),scale*(pos[1]-pos[3]));
           }
         }
       }
@@ -678,7 +678,7 @@ namespace ELview
         // This local hides the field of the same name; the field is only set after the whole file
         // has been parsed, or to 0 when parsing fails.
         int nPage=0;
-        bool flag=false;
+        bool hasRecords=false;
         char[] c={' '};
         sr=new StreamReader(Filename,System.Text.Encoding.Default);
         int k=0;
@@ -694,8 +694,8 @@ namespace ELview
               // held at least one drawing record, so consecutive -1 lines overwrite the same slot
               // instead of making empty pages.
               if(ids==-1){
-                if(flag)nPage++;
-                flag=false;
+                if(hasRecords)nPage++;
+                hasRecords=false;
                 pageHead[nPage]=k;
               }
               kk++;
@@ -726,7 +726,7 @@ namespace ELview
               }
               else if(ids==21 || ids==22)posData[k,kk-1]=float.Parse(a);
               kk++;
-              if(ids!=-1 && ids!=-2)flag=true;
+              if(ids!=-1 && ids!=-2)hasRecords=true;
             }
           }
           k++;
@@ -734,7 +734,7 @@ namespace ELview
         // Closes the last page. If that page had no drawing records, it is dropped again, so a
         // trailing -1 does not add an empty page.
         nPage++;
-        if(!flag && nPage>0)nPage--;
+        if(!hasRecords && nPage>0)nPage--;
         this.nPage=nPage;
         // The extra entry at index nPage marks the end of the last page. Page p spans records
         // pageHead[p] up to pageHead[p+1]-1.
@@ -751,10 +751,10 @@ namespace ELview
         sr.Close();
       }
 
-	  FileInfo go=new FileInfo(Filename);
+	  FileInfo info=new FileInfo(Filename);
       fileInfo[0]=Path.GetFullPath(Filename);
 	  fileInfo[1]=File.GetLastWriteTime(Filename).ToString();
-	  fileInfo[2]=go.Length.ToString("###,###,###");
+	  fileInfo[2]=info.Length.ToString("###,###,###");
 	  fileInfo[3]=this.nPage.ToString();
 
       setPageMenu();
