@@ -618,7 +618,7 @@ namespace ELview
             int fontSize1=(int)(0.9*scale*pos[2]);
             if(fontSize1!=fontSize){
               if(font!=null)font.Dispose();
-              font=new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace,(float)fontSize1);
+              font=new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace,fontSize1);
             }
             fontSize=fontSize1;
             g.DrawString(strData[i],font,brush,scale*pos[0],winH-scale*pos[1]-1.2f*fontSize);
@@ -913,14 +913,10 @@ namespace ELview
 
     private void menuClip_Click(object sender, System.EventArgs e)
     {
-      int w,h;
       Bitmap bmp;
       Graphics graph;
       DataObject dataObj;
-      Size siz=this.ClientSize;
-      w=siz.Width;
-      h=this.ClientSize.Height;
-      bmp=new Bitmap(w,h);
+      bmp=new Bitmap(ClientSize.Width,ClientSize.Height);
       graph=System.Drawing.Graphics.FromImage(bmp);
       graph.Clear(this.BackColor);
       draw(graph,this.ClientRectangle);
